@@ -124,7 +124,7 @@ namespace PowerMeasurement.Data.CsvData
                 {
                     // The header uses Caption, not ColumnName. A reader that matches columns by
                     // name only finds them when the two are equal.
-                    csvResult.AppendFormat(CellFormatStringQuoted, table.Columns[i].Caption);
+                    csvResult.AppendFormat(CellFormatStringQuoted, cleanOutputValue(table.Columns[i].Caption));
                     csvResult.Append(separator);
                 }
 
@@ -204,19 +204,20 @@ namespace PowerMeasurement.Data.CsvData
             else if (cellValue is DateTime)
             {
                 var dateCellValue = (DateTime)cellValue;
-                // A DateTime of Local kind is left as is, while Utc and Unspecified kinds are
+                // A DateTime of Local or Unspecified kind is left as is, while the Utc kind is
                 // converted to local time. The quoted format keeps '-' and ':' fixed, whatever the
                 // culture's date separators are.
-                output = dateCellValue.ToLocalTime().ToString(DateTimeOutputFullFormatString);
+                output = (dateCellValue.Kind == DateTimeKind.Utc ? dateCellValue.ToLocalTime() : dateCellValue).ToString(DateTimeOutputFullFormatString);
 
             }
             //a numeric value, return as a number
             else if (isNumber(cellValue))
             {
-                // A number is formatted with the current culture, so the decimal mark may be a
-                // comma. A bool passes isNumber and becomes 1 or 0 here. For example, true gives
-                // "1" and 2.5 gives "2,5" under a comma-decimal culture.
-                output = Convert.ToDouble(cellValue).ToString();
+                // A number is formatted in its own type with the current culture, so the decimal
+                // mark may be a comma. A bool passes isNumber and becomes True or False here, which
+                // a Boolean column reads back. For example, 2.5 gives "2,5" under a comma-decimal
+                // culture.
+                output = Convert.ToString(cellValue);
             }
             //everything else is considered string
             else

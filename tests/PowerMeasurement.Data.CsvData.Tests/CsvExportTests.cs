@@ -31,22 +31,28 @@ namespace PowerMeasurement.Data.CsvData.Tests
             Assert.Throws<ArgumentNullException>(() => new CsvExport(string.Empty));
 
             string fileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string previousZone = Environment.GetEnvironmentVariable("TZ");
             try
             {
+                // Away from UTC, so that a time shift of Unspecified values would show.
+                Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+                TimeZoneInfo.ClearCachedData();
                 using (new CultureScope(string.Empty))
                 {
                     using (var export = new CsvExport(fileName))
                     {
-                        export.WriteRow(new object[] { "a\"b", 2.5, true, new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Local), null });
+                        export.WriteRow(new object[] { "a\"b", 2.5, true, new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Local), new DateTime(2024, 1, 2, 3, 4, 5), 638400000000000001L, null });
                         export.WriteRow(null);
                         export.WriteRow(new object[0]);
                     }
                 }
 
-                Assert.Equal("\"a\"\"b\",\"2.5\",\"1\",\"2024-01-02 03:04:05\",\"\"" + Environment.NewLine, File.ReadAllText(fileName));
+                Assert.Equal("\"a\"\"b\",\"2.5\",\"True\",\"2024-01-02 03:04:05\",\"2024-01-02 03:04:05\",\"638400000000000001\",\"\"" + Environment.NewLine, File.ReadAllText(fileName));
             }
             finally
             {
+                Environment.SetEnvironmentVariable("TZ", previousZone);
+                TimeZoneInfo.ClearCachedData();
                 File.Delete(fileName);
             }
         }
