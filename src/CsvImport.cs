@@ -1,14 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace PowerMeasurement.Data.CsvData
 {
     /// <summary>
-    /// Reads comma-separated text back into strings or a DataTable. Lines are split on every
-    /// character of the culture's ListSeparator, and quotes are not taken into account. As a
-    /// result, a quoted field that contains the separator is split into pieces.
+    /// Reads comma-separated text back into strings or a DataTable. Rows are split on every
+    /// character of the culture's ListSeparator that is not inside quotes, so a quoted field keeps
+    /// the separators and line breaks it contains.
     /// </summary>
     public sealed class CsvImport : IDisposable
     {
@@ -61,7 +63,7 @@ namespace PowerMeasurement.Data.CsvData
         public string[] ReadRow()
         {
             // Each character of the separator is used as its own split point.
-            var row = _streamReader.ReadLine().Split(fieldSeparator.ToCharArray());
+            var row = splitRow(readRecord(_streamReader), fieldSeparator);
             string[] output = new string[row.Length];
             for (int i = 0; i < row.Length; i++)
             {
@@ -127,12 +129,12 @@ namespace PowerMeasurement.Data.CsvData
 
                 // Read first line for headers
 
-                string firstLine = streamReader.ReadLine();
+                string firstLine = readRecord(streamReader);
                 if (String.IsNullOrEmpty(firstLine))
                 {
                     return;
                 }
-                var headers = firstLine.Split(separator.ToCharArray());
+                var headers = splitRow(firstLine, separator);
                 for (int i = 0; i < headers.Length; i++)
                 {
                     headers[i] = cleanOutputValue(headers[i]);
@@ -143,9 +145,8 @@ namespace PowerMeasurement.Data.CsvData
                 {
                     for (int i = 0; i < headers.Length; i++)
                     {
-                        headers[i] = cleanOutputValue(headers[i]);
                         // All created columns are strings, since no value types are inferred.
-                        dataTable.Columns.Add(cleanOutputValue(headers[i]), typeof(string));
+                        dataTable.Columns.Add(headers[i], typeof(string));
                     }
                 }
 
@@ -154,13 +155,13 @@ namespace PowerMeasurement.Data.CsvData
                 while (!streamReader.EndOfStream)
                 {
                     //get row data
-                    string rowStream = streamReader.ReadLine();
+                    string rowStream = readRecord(streamReader);
 
                     //create new row
                     DataRow dataRow = dataTable.NewRow();
 
                     //split by separator
-                    string[] rowData = rowStream.Split(separator.ToCharArray());
+                    string[] rowData = splitRow(rowStream, separator);
                     bool isRowEmpty = true;
 
                     //load rows
@@ -206,13 +207,55 @@ namespace PowerMeasurement.Data.CsvData
             // For example, ` "a""b" ` becomes a"b.
             string value = input.Trim();
             // Strip Leading and Trailing Quotes
-            if (value.StartsWith("\"", StringComparison.InvariantCulture) && value.EndsWith("\"", StringComparison.InvariantCulture))
+            if (value.Length > 1 && value.StartsWith("\"", StringComparison.InvariantCulture) && value.EndsWith("\"", StringComparison.InvariantCulture))
             {
                 value = value.Substring(1, value.Length - 2);
             }
             // Replace double quotes with single quotes
             value = value.Replace("\"\"", "\"");
             return value;
+        }
+
+        /// <summary>
+        /// Reads one record, joining the next lines while a quoted value holds a line break.
+        /// </summary>
+        /// <param name="reader">The reader.</param>
+        /// <returns>The record, or null at the end of the stream.</returns>
+        private static string readRecord(StreamReader reader)
+        {
+            string record = reader.ReadLine();
+            while (record != null && record.Count(c => c == '"') % 2 == 1 && !reader.EndOfStream)
+            {
+                record += Environment.NewLine + reader.ReadLine();
+            }
+            return record;
+        }
+
+        /// <summary>
+        /// Splits a record on each separator character that is not inside quotes.
+        /// </summary>
+        /// <param name="record">The record.</param>
+        /// <param name="separator">The separator.</param>
+        /// <returns>The cells, still quoted.</returns>
+        private static string[] splitRow(string record, string separator)
+        {
+            var cells = new List<string>();
+            bool inQuotes = false;
+            int start = 0;
+            for (int i = 0; i < record.Length; i++)
+            {
+                if (record[i] == '"')
+                {
+                    inQuotes = !inQuotes;
+                }
+                else if (!inQuotes && separator.IndexOf(record[i]) >= 0)
+                {
+                    cells.Add(record.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            cells.Add(record.Substring(start));
+            return cells.ToArray();
         }
     }
 }

@@ -28,13 +28,14 @@ namespace PowerMeasurement.Data.CsvData.Tests
             string fileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             try
             {
-                File.WriteAllText(fileName, "\"a\"\"b\",\"1\"\n\"c\",\"\"\n");
+                File.WriteAllText(fileName, "\"a\"\"b\",\"1\"\n\"c\",\"\"\n\"d\",\"\n");
                 using (new CultureScope(string.Empty))
                 using (var import = new CsvImport(fileName))
                 {
                     Assert.Equal(new[] { "a\"b", "1" }, import.ReadRow());
                     Assert.False(import.EndOfData);
                     Assert.Equal(new[] { "c", "" }, import.ReadRow());
+                    Assert.Equal(new[] { "d", "\"" }, import.ReadRow());
                     Assert.True(import.EndOfData);
                 }
             }
@@ -85,17 +86,27 @@ namespace PowerMeasurement.Data.CsvData.Tests
             var table = new DataTable();
             table.Columns.Add("Text", typeof(string));
             table.Columns.Add("Number", typeof(double));
-            table.Rows.Add("say \"hi\"", 2.5);
-            table.Rows.Add(" padded ", 10.0);
+            table.Columns.Add("Pipe 2\"", typeof(bool));
+            table.Rows.Add("say \"hi\"", 2.5, true);
+            table.Rows.Add(" padded ", 10.0, false);
+            table.Rows.Add("a,b" + Environment.NewLine + "c,", 1.0, true);
 
             using (new CultureScope(string.Empty))
             using (var stream = new MemoryStream())
+            using (var typedStream = new MemoryStream())
             {
                 CsvExport.WriteToStream(stream, table);
                 DataTable read = CsvImport.BuildDataTableFromStream(stream);
 
-                Assert.Equal(new object[] { "say \"hi\"", "2.5" }, read.Rows[0].ItemArray);
-                Assert.Equal(new object[] { " padded ", "10" }, read.Rows[1].ItemArray);
+                Assert.Equal("Pipe 2\"", read.Columns[2].ColumnName);
+                Assert.Equal(new object[] { "say \"hi\"", "2.5", "True" }, read.Rows[0].ItemArray);
+                Assert.Equal(new object[] { " padded ", "10", "False" }, read.Rows[1].ItemArray);
+                Assert.Equal(new object[] { "a,b" + Environment.NewLine + "c,", "1", "True" }, read.Rows[2].ItemArray);
+
+                DataTable typed = table.Clone();
+                CsvExport.WriteToStream(typedStream, table);
+                CsvImport.BuildDataTableFromStream(typedStream, typed);
+                Assert.Equal(table.Rows[2].ItemArray, typed.Rows[2].ItemArray);
             }
         }
     }
