@@ -173,8 +173,7 @@ namespace PowerMeasurement.Data.CsvData
             //load rows
             for (int i = 0; i < rowData.ItemArray.Length; i++)
             {
-                string output = GetValue(rowData[i]);
-                sb.AppendFormat(CellFormatStringQuoted, output);
+                sb.AppendFormat(CellFormatStringQuoted, GetValue(rowData[i]));
                 // The separator is added only between cells, so no trailing one needs removing
                 // here.
                 if (i != rowData.ItemArray.Length - 1)
@@ -249,7 +248,7 @@ namespace PowerMeasurement.Data.CsvData
             // The UTF-8 preamble is written as characters ahead of the data, so the byte order
             // mark lands at the start of the stream.
             writer.Write(Encoding.UTF8.GetChars(encoding.GetPreamble()));
-            writer.Write(Encoding.UTF8.GetChars(encoding.GetBytes(csvData.ToString())));
+            writer.Write(csvData.ToString());
             // The writer is flushed but not disposed, which keeps the caller's stream open.
             // Position is then rewound so the caller can read from the start.
             writer.Flush();
