@@ -155,13 +155,13 @@ namespace PowerMeasurement.Data.CsvData
                 while (!streamReader.EndOfStream)
                 {
                     //get row data
-                    string rowStream = readRecord(streamReader);
+                    string rowLine = readRecord(streamReader);
 
                     //create new row
                     DataRow dataRow = dataTable.NewRow();
 
                     //split by separator
-                    string[] rowData = splitRow(rowStream, separator);
+                    string[] rowData = splitRow(rowLine, separator);
                     bool isRowEmpty = true;
 
                     //load rows
